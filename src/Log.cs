@@ -39,8 +39,7 @@ namespace RuntimeRemover
                 sw.WriteLine("Version: " + Assembly.GetExecutingAssembly().GetName().Version.ToString());
                 sw.WriteLine("Timestamp: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                 sw.WriteLine();
-                // This writes the literal letter r followed by a newline, not a carriage return.
-                sw.WriteLine("----------------------r\n");
+                sw.WriteLine("----------------------\r\n");
 
                 sw.WriteLine("System Information:");
                 sw.WriteLine("-------------------");

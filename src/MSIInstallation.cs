@@ -11,7 +11,7 @@ using System.Security.Principal;
 
 namespace RuntimeRemover {
 
-    public class MSIInstallation : ISmtgInstall, IComparable{
+    public class MSIInstallation : ICyromexInstall, IComparable{
         protected static InstallLogModes ilm = InstallLogModes.FatalExit | InstallLogModes.Error | InstallLogModes.Warning |
             InstallLogModes.User | InstallLogModes.Info | InstallLogModes.ResolveSource | InstallLogModes.OutOfDiskSpace |
             InstallLogModes.ActionStart | InstallLogModes.ActionData | InstallLogModes.CommonData | InstallLogModes.PropertyDump |

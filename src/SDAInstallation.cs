@@ -144,9 +144,11 @@ namespace RuntimeRemover
                     NewMsiMessage(". failed to uninstall Download Assistant");
                 }
             }
-            // This message is sent on every path, including failure. The return value is the real
-            // result.
-            NewMsiMessage(". Download Assistant uninstalled successfully");
+            // The success message is sent only when the uninstaller ran and exited with 0.
+            if (ExitCode == 0)
+            {
+                NewMsiMessage(". Download Assistant uninstalled successfully");
+            }
             return (ExitCode == 0);
         }
 
