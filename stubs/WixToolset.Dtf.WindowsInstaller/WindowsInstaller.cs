@@ -139,15 +139,12 @@ namespace WixToolset.Dtf.WindowsInstaller
             get
             {
                 List<ProductInstallation> products = new List<ProductInstallation>();
-                using (RegistryKey uninstall = Registry.LocalMachine.OpenSubKey(UninstallKey))
+                foreach (string code in ComponentInstallation.Subkey_codes(UninstallKey))
                 {
-                    foreach (string name in uninstall == null ? new string[0] : uninstall.GetSubKeyNames())
+                    ProductInstallation product = new ProductInstallation(code);
+                    if (product.value("WindowsInstaller") == "1")
                     {
-                        ProductInstallation product = new ProductInstallation(name.ToUpperInvariant());
-                        if (product.value("WindowsInstaller") == "1")
-                        {
-                            products.Add(product);
-                        }
+                        products.Add(product);
                     }
                 }
                 return products;
@@ -261,15 +258,7 @@ namespace WixToolset.Dtf.WindowsInstaller
         {
             get
             {
-                List<ComponentInstallation> components = new List<ComponentInstallation>();
-                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ComponentsKey))
-                {
-                    foreach (string name in key == null ? new string[0] : key.GetSubKeyNames())
-                    {
-                        components.Add(new ComponentInstallation(name.ToUpperInvariant()));
-                    }
-                }
-                return components;
+                return Array.ConvertAll(Subkey_codes(ComponentsKey), code => new ComponentInstallation(code));
             }
         }
 
@@ -326,6 +315,17 @@ namespace WixToolset.Dtf.WindowsInstaller
                 {
                     return (string)key.GetValue(Client_value_name(key, product.ProductCode));
                 }
+            }
+        }
+
+        /// <summary>
+        /// The GUIDs that name the subkeys of an HKLM key, in upper case as Windows writes them.
+        /// </summary>
+        internal static string[] Subkey_codes(string path)
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(path))
+            {
+                return key == null ? new string[0] : Array.ConvertAll(key.GetSubKeyNames(), name => name.ToUpperInvariant());
             }
         }
 
