@@ -232,7 +232,7 @@ namespace RuntimeRemover {
                 if (File.Exists(productInstallation.LocalPackage)) {
                     return true;
                 } else {
-                    return true;
+                    return false;
                 }
             }
         }
@@ -619,9 +619,13 @@ namespace RuntimeRemover {
 
             switch (messageType) {
                 case InstallMessage.User:
-                    // This cast relies on the installer button, icon and default enum values
-                    // matching the WPF MessageBox values one to one.
-                    MessageBoxResult result = MessageBox.Show(message, Name, (MessageBoxButton)buttons, (MessageBoxImage)icon, (MessageBoxResult)defaultButton);
+                    // These casts rely on the installer button and icon enum values matching the
+                    // WPF MessageBox values one to one. The installer's default button flags
+                    // (0x000, 0x100, 0x200) give the index of the default button instead.
+                    MessageBoxButton boxButtons = (MessageBoxButton)buttons;
+                    MessageBoxResult[] boxResults = boxButtons == MessageBoxButton.YesNo || boxButtons == MessageBoxButton.YesNoCancel ?
+                        new[] { MessageBoxResult.Yes, MessageBoxResult.No, MessageBoxResult.Cancel } : new[] { MessageBoxResult.OK, MessageBoxResult.Cancel };
+                    MessageBoxResult result = MessageBox.Show(message, Name, boxButtons, (MessageBoxImage)icon, boxResults.ElementAtOrDefault((int)defaultButton / 0x100));
                     if (result == MessageBoxResult.Cancel) {
                         return MessageResult.Cancel;
                     }

@@ -48,19 +48,19 @@ namespace RuntimeRemover
                     try
                     {
 
-                        StreamReader sr = new StreamReader(this.sda_ini, System.Text.Encoding.Default);
-                        while (!sr.EndOfStream)
+                        using (StreamReader sr = new StreamReader(this.sda_ini, System.Text.Encoding.Default))
                         {
-                            string line = sr.ReadLine();
-                            if (line.Contains("STR:"))
+                            while (!sr.EndOfStream)
                             {
-                                // Version throws on text it cannot parse, and the throw below
-                                // passes that out of Name_and_version.
-                                return new Version(line.Split(':')[1]);
+                                string line = sr.ReadLine();
+                                if (line.Contains("STR:"))
+                                {
+                                    // Version throws on text it cannot parse, and the throw below
+                                    // passes that out of Name_and_version.
+                                    return new Version(line.Split(':')[1]);
+                                }
                             }
                         }
-
-                        sr.Close();
                     }
                     catch (Exception)
                     {
@@ -131,11 +131,13 @@ namespace RuntimeRemover
                 try
                 {
                     oProcess.Start();
-                    // Stdout is drained before waiting so a full pipe cannot block the child
-                    // process. Stderr is redirected but never read.
+                    // Stderr is drained in the background and stdout before waiting, so a full
+                    // pipe cannot block the child process.
+                    oProcess.BeginErrorReadLine();
                     oProcess.StandardOutput.ReadToEnd();
                     oProcess.WaitForExit();
                     ExitCode = oProcess.ExitCode;
+                    oProcess.Dispose();
                 }
                 catch (Exception)
                 {

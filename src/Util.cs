@@ -233,9 +233,8 @@ namespace RuntimeRemover
         {
             try
             {
-                // This only probes access. Directory.Exists does not throw for denied paths, so
-                // this returns true in practice.
-                System.IO.Directory.Exists(folderPath);
+                // Listing the folder throws for a folder the user may not read.
+                System.IO.Directory.GetFileSystemEntries(folderPath);
                 return true;
             }
             catch (UnauthorizedAccessException)
