@@ -55,19 +55,13 @@ namespace WixToolset.Dtf.WindowsInstaller
 
     public static class Installer
     {
-        private static ExternalUIHandler externalUI;
-        private static InstallLogModes externalUIModes;
-        private static InstallUIOptions internalUI;
-
+        // The stand-in shows no UI and sends no messages, so neither setting is kept.
         public static void SetExternalUI(ExternalUIHandler uiHandler, InstallLogModes messageFilter)
         {
-            externalUI = uiHandler;
-            externalUIModes = messageFilter;
         }
 
         public static void SetInternalUI(InstallUIOptions uiOptions)
         {
-            internalUI = uiOptions;
         }
 
         public static Session OpenProduct(string productCode)

@@ -44,15 +44,15 @@ namespace RuntimeRemover.Tests
         }
 
         [Fact]
-        public void An_uninstaller_that_fills_its_error_pipe_still_finishes()
+        public async System.Threading.Tasks.Task An_uninstaller_that_fills_its_error_pipe_still_finishes()
         {
             Install_download_assistant("1.0", "#!/bin/sh\nhead -c 200000 /dev/zero >&2\nexit 0\n");
             SDAInstallation sda = new SDAInstallation();
             sda.NewMsiMessage += message => { };
 
             var uninstall = System.Threading.Tasks.Task.Run(() => sda.Uninstall());
-            Assert.True(uninstall.Wait(System.TimeSpan.FromSeconds(60)));
-            Assert.True(uninstall.Result);
+            Assert.Same(uninstall, await System.Threading.Tasks.Task.WhenAny(uninstall, System.Threading.Tasks.Task.Delay(System.TimeSpan.FromSeconds(60))));
+            Assert.True(await uninstall);
         }
     }
 }
