@@ -296,7 +296,7 @@ namespace RuntimeRemover {
                 if (!File.Exists(targetFile)) {
                     File.Copy(path, targetFile, false);
                     // For example, the 5th of 20 files gives 5 / 0.2 = 25 percent.
-                    float p = (float)progress / ((float)max / 100);
+                    float p = progress / ((float)max / 100);
                     if (p > 100) {
                         p = 100;
                     }
@@ -391,7 +391,7 @@ namespace RuntimeRemover {
                                         // Progress is a percentage of max. For example, 3 of 12
                                         // gives 3 / 0.12 = 25. When max is zero the division gives
                                         // infinity, which is clamped to 100.
-                                        float p = (float)progress / ((float)max / 100);
+                                        float p = progress / ((float)max / 100);
                                         if (p > 100) {
                                             p = 100;
                                         }
