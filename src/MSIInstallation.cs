@@ -318,9 +318,9 @@ namespace RuntimeRemover {
                 if (LocalPackageExists) {
                     using (Database db = new Database(productInstallation.LocalPackage, DatabaseOpenMode.ReadOnly)) {
                         try {
-                            string[] clientProducts = db.ExecuteStringQuery("SELECT `ComponentId` FROM `Component`");
-                            foreach (string p in clientProducts) {
-                                productComponentList.Add(new ComponentInstallation(p));
+                            string[] componentIds = db.ExecuteStringQuery("SELECT `ComponentId` FROM `Component`");
+                            foreach (string componentId in componentIds) {
+                                productComponentList.Add(new ComponentInstallation(componentId));
                             }
                         }
                         catch (Exception) { }
@@ -491,8 +491,8 @@ namespace RuntimeRemover {
         private string checkComponentProduct(ComponentInstallation cInst) {
             bool clientProductIdentified = false;
 
-            foreach (ProductInstallation allClients in cInst.ClientProducts) {
-                if (allClients.ProductName == productInstallation.ProductName) {
+            foreach (ProductInstallation clientProduct in cInst.ClientProducts) {
+                if (clientProduct.ProductName == productInstallation.ProductName) {
                     clientProductIdentified = true;
                 }
             }

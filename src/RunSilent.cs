@@ -105,9 +105,9 @@ namespace RuntimeRemover
 
             else if (package is SDAInstallation)
             {
-                SDAInstallation msi_pkg = package as SDAInstallation;
+                SDAInstallation sda_pkg = package as SDAInstallation;
                 Console.WriteLine("\r\nuninstall " + package.Name + "\r\n");
-                msi_pkg.NewMsiMessage += new msiMessage(this.selected_NewMsiMessage);
+                sda_pkg.NewMsiMessage += new msiMessage(this.selected_NewMsiMessage);
             }
         }
 
